@@ -22,6 +22,8 @@ using NLog;
 using TelnoVik.KZ.User.Print.FotByIstCat;
 using usefulLib;
 using System.Windows.Forms;
+using LsDataHelper = TelnoVik.KZ.User.Helpers.LsDataHelper;
+using SummInfo = TelnoVik.KZ.User.LsData.SummInfo;
 
 namespace TelnoVik.KZ.User
 {

@@ -5,12 +5,12 @@ using System.Runtime.CompilerServices;
 namespace XMachineLib 
 {
 	/// <summary>
-	/// Early-bound COM interface with an embedded type identifier. The DispIds and attributes must
+	/// Early-bound COM interface, built as the script machine's own interop assembly and referenced
+	/// (not embedded) by its users. The DispIds and attributes must
 	/// match the COM type library, so they cannot be renumbered.
 	/// </summary>
 	[ComImport]
 	[Guid("6DFB38EE-D30F-437C-BD08-557EC8E24306")]
-	[TypeIdentifier]
 	public interface IXMachine 
 	{
 		[MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]

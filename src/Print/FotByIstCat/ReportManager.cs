@@ -7,6 +7,7 @@ namespace TelnoVik.KZ.User.Print.FotByIstCat
     public partial class ReportManager
     {
         private List<PersonData> _reportData;
+        private readonly ManagersCommon _managersCommon;
 
         public ReportManager(ManagersCommon managersCommon)
         {
