@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using System.Xml.Linq;
+using TelnoVik.KZ.Data;
+using TelnoVik.KZ.User;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace KZ.User.Tests
+{
+    /// <summary>The example's state in a folder of its own, the host stand-in on it and UserClass created as the host does.</summary>
+    public sealed class Host : IDisposable
+    {
+        readonly TextWriter _stderr = Console.Error;
+        readonly StringWriter _messages = new StringWriter();
+
+        public Host()
+        {
+            Dir = Path.Combine(Path.GetTempPath(), "kzt_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Dir);
+            StatePath = Path.Combine(Dir, "kz.xml");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "kz.xml"), StatePath);
+            Environment.SetEnvironmentVariable("KZ_SHOWN_DIR", Path.Combine(Dir, "shown"));
+            Console.SetError(_messages);
+            User = new UserClass(new KzApp(StatePath));
+        }
+
+        public string Dir { get; private set; }
+        public string StatePath { get; private set; }
+        public UserClass User { get; private set; }
+
+        /// <summary>What the host's message boxes showed.</summary>
+        public string Messages { get { return _messages.ToString(); } }
+
+        public XElement SavedState { get { return XDocument.Load(StatePath).Root; } }
+
+        public string Path_(string name)
+        {
+            return Path.Combine(Dir, name);
+        }
+
+        public void Dispose()
+        {
+            Console.SetError(_stderr);
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+}
