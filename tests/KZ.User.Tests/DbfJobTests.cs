@@ -11,13 +11,13 @@ namespace KZ.User.Tests
     /// <summary>The jobs that read dBASE exports into lists.</summary>
     public class DbfJobTests
     {
-        static readonly string[] LsFields =
+        internal static readonly string[] LsFields =
         {
             "FLCode:N10", "PodrCode:N5", "DolgCode:N10", "DOLGGUID:C36", "F:C30", "I:C30", "O:C30", "SNILS:C14",
             "VidDolgn:C40", "DPriem:C10", "DUvoln:C10", "DolgName:C40", "Stavka:N6.2", "GrName:C20"
         };
 
-        static object[] Ls(int fl, int dolg, string f, string vid, string snils = "111-111-111 11")
+        internal static object[] Ls(int fl, int dolg, string f, string vid, string snils = "111-111-111 11")
         {
             return new object[] { fl, 1, dolg, "g" + dolg, f, "Иван", "Иванович", snils, vid, "01.02.2020", "  .  .    ", "Бухгалтер", 1, "5/2" };
         }

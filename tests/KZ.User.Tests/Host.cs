@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using NPOI.HSSF.UserModel;
 using System.Xml.Linq;
 using TelnoVik.KZ.Data;
 using TelnoVik.KZ.User;
@@ -38,6 +42,25 @@ namespace KZ.User.Tests
         public string Path_(string name)
         {
             return Path.Combine(Dir, name);
+        }
+
+        /// <summary>The cells of the one workbook shown (written into $KZ_SHOWN_DIR), a row an array.</summary>
+        public List<string[]> Shown()
+        {
+            return ReadXls(Directory.GetFiles(Path.Combine(Dir, "shown"), "*.xls").Single());
+        }
+
+        public static List<string[]> ReadXls(string path)
+        {
+            using (var stream = File.OpenRead(path))
+            {
+                var sheet = new HSSFWorkbook(stream).GetSheetAt(0);
+                return Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow)
+                    .Select(r => r == null ? new string[0] : Enumerable.Range(0, Math.Max((int)r.LastCellNum, 0)).Select(r.GetCell)
+                        .Select(c => c == null ? "" : c.CellType == NPOI.SS.UserModel.CellType.Numeric
+                            ? c.NumericCellValue.ToString(CultureInfo.InvariantCulture) : c.StringCellValue).ToArray())
+                    .ToList();
+            }
         }
 
         public void Dispose()
