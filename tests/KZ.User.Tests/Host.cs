@@ -39,6 +39,15 @@ namespace KZ.User.Tests
 
         public XElement SavedState { get { return XDocument.Load(StatePath).Root; } }
 
+        /// <summary>Changes the state file and starts the host and UserClass on it anew.</summary>
+        public void Restart(Action<XElement> change)
+        {
+            var state = SavedState;
+            change(state);
+            state.Document.Save(StatePath);
+            User = new UserClass(new KzApp(StatePath));
+        }
+
         public string Path_(string name)
         {
             return Path.Combine(Dir, name);

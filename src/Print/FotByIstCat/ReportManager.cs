@@ -20,7 +20,7 @@ namespace TelnoVik.KZ.User.Print.FotByIstCat
         public void FillData()
         {
             _reportData = new List<PersonData>();
-            DataGetter.CollectData(_reportData);
+            DataGetter.CollectData(_reportData, _managersCommon);
         }
 
         /// <summary>
