@@ -84,7 +84,9 @@ namespace KZ.User.Tests
                     Summ(501, 1001, "1", "Оклад", "Бюджет", 700, "01.10.2026"),
                     Summ(501, 1002, "1", "Оклад", "Платные услуги", 9000),
                     Summ(502, 2001, "2", "Оклад", "Платные услуги", 50000),
-                    Summ(502, 2001, "2", "Аванс", "Платные услуги", 20000));
+                    Summ(502, 2001, "2", "Аванс", "Платные услуги", 20000),
+                    Summ(503, 3001, "3", "Оклад", "Бюджет", 30000),
+                    Summ(503, 3001, "3", "Надбавка за стаж", "Бюджет", 3000));
                 var cwd = Environment.CurrentDirectory;
                 Environment.CurrentDirectory = h.Dir;
                 try
@@ -102,10 +104,11 @@ namespace KZ.User.Tests
                 var rows = Host.ReadXls(Path.Combine(folder, "Все подразделения.xls"));
                 Assert.Equal(new[] { "501_0_116", "10", "Иванов", "0:1001", "Бухгалтер", "01 Бюджет", "211 Заработная плата", "116 Надбавка за стаж",
                     "6000", "6000", "0", "1", "15", "15", "20", "21" }, rows[1]);
-                Assert.Equal(new[] { "501_0_196", "501_1_196", "502_0_196", "503_0_196" }, rows.Skip(2).Select(r => r[0]));
+                Assert.Equal(new[] { "501_0_196", "501_1_196", "502_0_196", "503_0_116", "503_0_196" }, rows.Skip(2).Select(r => r[0]));
                 Assert.Equal(new[] { "40000", "40000", "0", "1" }, rows[2].Skip(8).Take(4));
                 Assert.Equal(new[] { "9000", "10000", "1000", "0" }, rows[3].Skip(8).Take(4));
-                Assert.Equal(new[] { "0", "30000", "30000", "0" }, rows[5].Skip(8).Take(4));
+                Assert.Equal(new[] { "3000", "0", "3000", "0", "10" }, rows[5].Skip(8).Take(5));
+                Assert.Equal(new[] { "30000", "30000", "0", "1" }, rows[6].Skip(8).Take(4));
                 Assert.Equal(new[] { "502_0_196" }, Host.ReadXls(Path.Combine(folder, "02 Отдел снабжения.xls")).Skip(1).Select(r => r[0]));
             }
         }

@@ -191,7 +191,7 @@ namespace TelnoVik.KZ.User.CompareSumms.AllSummCompare
 
         /// <summary>
         /// For allowance rows Bz becomes a percentage of the salary row (code 196) of the same
-        /// combine, e.g. 3000 allowance on 20000 salary gives 15. A salary sum of zero divides by
+        /// person's combine, e.g. 3000 allowance on 20000 salary gives 15. A salary sum of zero divides by
         /// zero.
         /// </summary>
         public static void CalcBz(List<SummInfo> data_1C)
@@ -199,19 +199,19 @@ namespace TelnoVik.KZ.User.CompareSumms.AllSummCompare
             foreach (var result1C in data_1C)
             {
                 double oklad;
-                if (result1C.IsNadbavka() && data_1C.GetOklad(result1C.CombineId, out oklad))
+                if (result1C.IsNadbavka() && data_1C.GetOklad(result1C.FLCode, result1C.CombineId, out oklad))
                     result1C.Bz = KMath.Round(100 * result1C.Summ / oklad, 2);
             }
         }
 
         /// <summary>
-        /// Returns false and zero when no salary row exists for the combine; with several, the
+        /// Returns false and zero when no salary row exists for the person's combine; with several, the
         /// first in list order wins.
         /// </summary>
-        public static bool GetOklad(this List<SummInfo> data, int combineID, out double oklad)
+        public static bool GetOklad(this List<SummInfo> data, int flCode, int combineID, out double oklad)
         {
             oklad = 0;
-            var oklad_1C = data.Find(p => p.CombineId == combineID && p.NuCodeForCompare == 196);
+            var oklad_1C = data.Find(p => p.FLCode == flCode && p.CombineId == combineID && p.NuCodeForCompare == 196);
             if (oklad_1C == null)
                 return false;
             oklad = oklad_1C.Summ;
