@@ -217,18 +217,12 @@ namespace System.Windows
 {
     public enum MessageBoxButton
     {
-        OK = 0,
-        OKCancel = 1,
-        YesNoCancel = 3,
-        YesNo = 4
+        OK = 0
     }
 
     public enum MessageBoxResult
     {
         None = 0,
-        OK = 1,
-        Cancel = 2,
-        Yes = 6,
-        No = 7
+        OK = 1
     }
 }

@@ -12,8 +12,7 @@ namespace TelnoVik.KZ.OfficeInterop
 {
     public enum OfficeType
     {
-        Excel,
-        Calc
+        Excel
     }
 
     public enum OverwriteMode
@@ -50,7 +49,7 @@ namespace TelnoVik.KZ.OfficeInterop
         void DeleteWorksheet(int index);
         IWorksheet ActiveWorksheet { get; }
         IWorksheet GetWorksheet(int index);
-        bool Visible { get; set; }
+        bool Visible { set; }
         void SaveAs(string path, OverwriteMode mode);
         void Close();
         void Detach();
@@ -88,8 +87,8 @@ namespace TelnoVik.KZ.OfficeInterop
     public interface IColumn
     {
         void AutoFitWidth();
-        double ColumnWidth { get; set; }
-        string NumberFormat { get; set; }
+        double ColumnWidth { set; }
+        string NumberFormat { set; }
     }
 
     public interface IRange
@@ -101,7 +100,6 @@ namespace TelnoVik.KZ.OfficeInterop
     {
         static int _shown;
         readonly Dictionary<ISheet, Worksheet> _sheets = new Dictionary<ISheet, Worksheet>();
-        bool _visible;
 
         public Workbook(NPOI.SS.UserModel.IWorkbook book)
         {
@@ -134,10 +132,8 @@ namespace TelnoVik.KZ.OfficeInterop
 
         public bool Visible
         {
-            get { return _visible; }
             set
             {
-                _visible = value;
                 if (!value) return;
                 var dir = Environment.GetEnvironmentVariable("KZ_SHOWN_DIR");
                 if (string.IsNullOrEmpty(dir)) dir = Path.GetTempPath();
@@ -341,17 +337,11 @@ namespace TelnoVik.KZ.OfficeInterop
 
         public double ColumnWidth
         {
-            get { return _ws.Sheet.GetColumnWidth(_column - 1) / 256.0; }
             set { _ws.Sheet.SetColumnWidth(_column - 1, (int)(value * 256)); }
         }
 
         public string NumberFormat
         {
-            get
-            {
-                var style = _ws.Sheet.GetColumnStyle(_column - 1);
-                return style == null ? "General" : style.GetDataFormatString();
-            }
             set
             {
                 var book = _ws.Sheet.Workbook;
