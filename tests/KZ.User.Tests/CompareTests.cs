@@ -9,9 +9,6 @@ namespace KZ.User.Tests
     /// <summary>The comparisons of an accounting export with the host's accounts.</summary>
     public class CompareTests
     {
-        static readonly string[] SummFields =
-            { "FLCode:N10", "DolgCode:N10", "Fio:C60", "SNILS:C14", "NUNAME:C60", "ISTNAME:C60", "SUMM:N12.2", "MNACH:C10", "MPRIN:C10" };
-
         static object[] Summ(int fl, int dolg, string snils, string nu, string ist, double summ, string month = "01.11.2026")
         {
             return new object[] { fl, dolg, "Иванов", snils, nu, ist, summ, month, "01.11.2026" };
@@ -22,7 +19,7 @@ namespace KZ.User.Tests
         {
             using (var h = new Host())
             {
-                var path = Dbf.Write(h.Path_("avans.dbf"), SummFields,
+                var path = Dbf.Write(h.Path_("avans.dbf"), ScriptJobTests.SummFields,
                     Summ(501, 1001, "123-456-789 00", "Аванс", "Бюджет", 10000),
                     Summ(501, 1001, "123-456-789 00", "Аванс", "Бюджет", 5000),
                     Summ(501, 1001, "123-456-789 00", "Оклад", "Бюджет", 40000),
@@ -78,7 +75,7 @@ namespace KZ.User.Tests
         {
             using (var h = new Host())
             {
-                var path = Dbf.Write(h.Path_("all.dbf"), SummFields,
+                var path = Dbf.Write(h.Path_("all.dbf"), ScriptJobTests.SummFields,
                     Summ(501, 1001, "1", "Оклад", "Бюджет", 40000),
                     Summ(501, 1001, "1", "Надбавка за стаж", "Бюджет", 6000),
                     Summ(501, 1001, "1", "Оклад", "Бюджет", 700, "01.10.2026"),

@@ -7,7 +7,7 @@ namespace KZ.User.Tests
     /// <summary>The dBASE jobs that ask the host's script machine and script objects.</summary>
     public class ScriptJobTests
     {
-        static readonly string[] SummFields =
+        internal static readonly string[] SummFields =
             { "FLCode:N10", "DolgCode:N10", "Fio:C60", "SNILS:C14", "NUNAME:C60", "ISTNAME:C60", "SUMM:N12.2", "MNACH:C10", "MPRIN:C10" };
 
         static object[] Summ(int fl, int dolg, string nu, string ist, double summ)
