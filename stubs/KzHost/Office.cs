@@ -292,14 +292,14 @@ namespace TelnoVik.KZ.OfficeInterop
             get
             {
                 var cell = _ws.GetCell(_row, _column, false);
-                if (cell == null) return "";
+                if (cell == null) return null;
                 var type = cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType;
                 switch (type)
                 {
                     case CellType.Numeric: return cell.NumericCellValue;
                     case CellType.Boolean: return cell.BooleanCellValue;
                     case CellType.String: return cell.StringCellValue;
-                    default: return "";
+                    default: return null;
                 }
             }
             set

@@ -54,9 +54,9 @@ namespace KZ.User.Tests
                 put(15, "Оклад", null, 30000);
                 put(16, "Доплата к окладу", null, 10000);
                 put(17, "Надбавка за стаж", null, 6000);
-                put(18, "Петров Петр Петрович,502,2001", "Инженер", 0);
-                put(19, "Оклад", null, 48000);
-                put(20, "Итого", null, 0);
+                put(19, "Петров Петр Петрович,502,2001", "Инженер", 0);
+                put(20, "Оклад", null, 48000);
+                put(21, "Итого", null, 0);
                 var path = h.Path_("plan.xls");
                 using (var stream = File.Create(path))
                     book.Write(stream);

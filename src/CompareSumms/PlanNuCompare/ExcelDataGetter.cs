@@ -153,8 +153,8 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
         /// </summary>
         private bool FindDolgnRow(IWorksheet wsh, int row)
         {
-            var numbers = wsh.Cell(row, "A").Value.ToString().Split(',');
-            return numbers.Length == 3;
+            var numbers = wsh.Cell(row, "A").Value?.ToString().Split(',');
+            return numbers?.Length == 3;
         }
     }
 }
