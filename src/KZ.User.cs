@@ -551,9 +551,11 @@ namespace TelnoVik.KZ.User
 
         public void SummCompare(string fileName, string nuName_1c, int KzNuCode)
         {
-            // GetSummData returns null on bad data or errors, and Cast on null throws here, unlike
-            // AllSummCompare which checks for null.
-            var parsedData = GetSummData(fileName).Cast<SummInfo>().ToList();
+            // GetSummData returns null on bad data or errors, after it has shown the error.
+            var parsedSummData = GetSummData(fileName);
+            if (parsedSummData == null)
+                return;
+            var parsedData = parsedSummData.Cast<SummInfo>().ToList();
             var parsedAvansData = TelnoVik.KZ.User.CompareSumms.AvansCompare.CastHelper.CastToSummAvansInfo(parsedData
                                                               .Where(p => p.NuName.Contains(nuName_1c)).ToList());
 

@@ -19,6 +19,10 @@ namespace KZ.User.Tests
         {
             using (var h = new Host())
             {
+                // A file GetSummData rejects: its error is shown and nothing is compared.
+                h.User.SummCompare(Dbf.Write(h.Path_("bad.dbf"), ScriptJobTests.SummFields,
+                    Summ(503, 3001, "345-678-901 22", "Аванс", "Неизвестный", 5000)), "Аванс", 301);
+                Assert.Contains("В файле некорректные данные", h.Messages);
                 var path = Dbf.Write(h.Path_("avans.dbf"), ScriptJobTests.SummFields,
                     Summ(501, 1001, "123-456-789 00", "Аванс", "Бюджет", 10000),
                     Summ(501, 1001, "123-456-789 00", "Аванс", "Бюджет", 5000),
