@@ -47,12 +47,12 @@ namespace TelnoVik.KZ.User.LsData
         /// <summary>
         /// MestoRogd is read as a comma-separated list in which index 0 is skipped:
         /// "a,City,District,Region,Country" gives City, District, Region and Country. A missing
-        /// part gives an empty string, and parts are not trimmed, so a space after a comma stays in
-        /// the value.
+        /// part, or an unset MestoRogd, gives an empty string, and parts are not trimmed, so a space
+        /// after a comma stays in the value.
         /// </summary>
-        public string CityR { get { string[] arr = MestoRogd.Split(new[] { ',' }); return arr.Length>1 ? arr[1] : ""; } }
-        public string RajonR { get { string[] arr = MestoRogd.Split(new[] { ',' }); return arr.Length > 2 ? arr[2] : ""; } }
-        public string OblastR { get { string[] arr = MestoRogd.Split(new[] { ',' }); return arr.Length > 3 ? arr[3] : ""; } }
-        public string StranaR { get { string[] arr = MestoRogd.Split(new[] { ',' }); return arr.Length > 4 ? arr[4] : ""; } }
+        public string CityR { get { string[] arr = (MestoRogd ?? "").Split(new[] { ',' }); return arr.Length>1 ? arr[1] : ""; } }
+        public string RajonR { get { string[] arr = (MestoRogd ?? "").Split(new[] { ',' }); return arr.Length > 2 ? arr[2] : ""; } }
+        public string OblastR { get { string[] arr = (MestoRogd ?? "").Split(new[] { ',' }); return arr.Length > 3 ? arr[3] : ""; } }
+        public string StranaR { get { string[] arr = (MestoRogd ?? "").Split(new[] { ',' }); return arr.Length > 4 ? arr[4] : ""; } }
     }
 }
