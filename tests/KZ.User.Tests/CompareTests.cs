@@ -79,6 +79,8 @@ namespace KZ.User.Tests
         {
             using (var h = new Host())
             {
+                // Quotes are not allowed in a Windows file name.
+                h.Restart(s => s.Elements("department").Single(d => (string)d.Attribute("code") == "2").SetAttributeValue("name", "Отдел \"Снабжение\""));
                 var path = Dbf.Write(h.Path_("all.dbf"), ScriptJobTests.SummFields,
                     Summ(501, 1001, "1", "Оклад", "Бюджет", 40000),
                     Summ(501, 1001, "1", "Надбавка за стаж", "Бюджет", 6000),
@@ -100,7 +102,7 @@ namespace KZ.User.Tests
                     Environment.CurrentDirectory = cwd;
                 }
                 var folder = Path.Combine(h.Dir, @"C:\Raschet\_Reports\2026_11");
-                Assert.Equal(new[] { "01 Бухгалтерия.xls", "02 Отдел снабжения.xls", "Все подразделения.xls" },
+                Assert.Equal(new[] { "01 Бухгалтерия.xls", "02 Отдел  Снабжение.xls", "Все подразделения.xls" },
                     Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(n => n));
                 var rows = Host.ReadXls(Path.Combine(folder, "Все подразделения.xls"));
                 Assert.Equal(new[] { "501_0_116", "10", "Иванов", "0:1001", "Бухгалтер", "01 Бюджет", "211 Заработная плата", "116 Надбавка за стаж",
@@ -110,7 +112,7 @@ namespace KZ.User.Tests
                 Assert.Equal(new[] { "9000", "10000", "1000", "0" }, rows[3].Skip(8).Take(4));
                 Assert.Equal(new[] { "3000", "0", "3000", "0", "10" }, rows[5].Skip(8).Take(5));
                 Assert.Equal(new[] { "30000", "30000", "0", "1" }, rows[6].Skip(8).Take(4));
-                Assert.Equal(new[] { "502_0_196" }, Host.ReadXls(Path.Combine(folder, "02 Отдел снабжения.xls")).Skip(1).Select(r => r[0]));
+                Assert.Equal(new[] { "502_0_196" }, Host.ReadXls(Path.Combine(folder, "02 Отдел  Снабжение.xls")).Skip(1).Select(r => r[0]));
             }
         }
     }

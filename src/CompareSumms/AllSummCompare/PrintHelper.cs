@@ -49,10 +49,11 @@ namespace TelnoVik.KZ.User.CompareSumms.AllSummCompare
                         IDepartment dep_ref;
                         refs.Departments.TryGetValue(dep, out dep_ref);
 
-                        // Slashes are replaced because they would be read as folder separators.
+                        // Characters that Windows does not allow in file names are replaced by
+                        // spaces; slashes would be read as folder separators.
                         // TrimEnd removes the trailing space left when the name is null.
-                        var wbName = ((dep_ref?.ExtKod ?? dep.ToString()) + " " + (dep_ref?.Name)).
-                            Replace('/', ' ').Replace('\\', ' ').TrimEnd();
+                        var wbName = string.Join(" ", ((dep_ref?.ExtKod ?? dep.ToString()) + " " + (dep_ref?.Name)).
+                            Split('/', '\\', ':', '*', '?', '"', '<', '>', '|')).TrimEnd();
                         var wbPath = Path.Combine(wbStatFolder, wbName);
 
                         Print_Impl(
