@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace System.Data.OleDb
 {
-    internal class OleDbConnection
+    internal class OleDbConnection : IDisposable
     {
         public OleDbConnection(string connectionString)
         {
@@ -29,6 +29,11 @@ namespace System.Data.OleDb
         public void Close()
         {
             State = ConnectionState.Closed;
+        }
+
+        public void Dispose()
+        {
+            Close();
         }
     }
 
