@@ -294,7 +294,8 @@ namespace TelnoVik.KZ.User
                 }
                 catch (Exception ex)
                 {
-                    MsgBox.ShowError("Ошибка при печати квитка");
+                    MsgBox.ShowError(ex.Message);
+                    Logger.Error(ex);
                 }
                 finally
                 {
