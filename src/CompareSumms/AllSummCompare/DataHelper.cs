@@ -191,15 +191,15 @@ namespace TelnoVik.KZ.User.CompareSumms.AllSummCompare
 
         /// <summary>
         /// For allowance rows Bz becomes a percentage of the salary row (code 196) of the same
-        /// person's combine, e.g. 3000 allowance on 20000 salary gives 15. A salary sum of zero divides by
-        /// zero.
+        /// person's combine, e.g. 3000 allowance on 20000 salary gives 15. A salary sum of zero leaves Bz
+        /// as it is, as a missing salary row does.
         /// </summary>
         public static void CalcBz(List<SummInfo> data_1C)
         {
             foreach (var result1C in data_1C)
             {
                 double oklad;
-                if (result1C.IsNadbavka() && data_1C.GetOklad(result1C.FLCode, result1C.CombineId, out oklad))
+                if (result1C.IsNadbavka() && data_1C.GetOklad(result1C.FLCode, result1C.CombineId, out oklad) && Math.Abs(oklad) > 0.001)
                     result1C.Bz = KMath.Round(100 * result1C.Summ / oklad, 2);
             }
         }
