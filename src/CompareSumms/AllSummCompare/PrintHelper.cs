@@ -15,7 +15,7 @@ namespace TelnoVik.KZ.User.CompareSumms.AllSummCompare
     public static class PrintHelper
     {
         public static void PrintDifferenceWithSrc(List<SummInfo> data_1C, List<SummInfo> data_kz, IOptions options, IReferences refs,
-            Dictionary<Int32, String> dolgnNameDic, Boolean byDepapartment, Boolean hideSrcObjColumn)
+            Dictionary<Int32, String> dolgnNameDic, Boolean byDepartment, Boolean hideSrcObjColumn)
         {
             OfficeService office = new OfficeService(); 
             office.PreferredOffice = options.PreferredOffice();
@@ -27,7 +27,7 @@ namespace TelnoVik.KZ.User.CompareSumms.AllSummCompare
 
             // In department mode a department present in either list gets its own workbook, even
             // when the other list has no rows for it.
-            if (byDepapartment)
+            if (byDepartment)
             {
                 #region Подразд
                 Int32 curDepNum = 0; //для отображения прогресса

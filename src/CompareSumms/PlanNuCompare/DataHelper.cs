@@ -18,7 +18,7 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
             var monthAbs = kzOptions.SystemMonth;
             var monthLastDate = DateTimeHelpers.AbsMonthToDate(monthAbs).ToLastDayInMonth();
             var scriptHelper = new ScriptHelper(kzApp.GetService<IScriptService>());
-            var resutList = new List<PlanSummInfo>();
+            var resultList = new List<PlanSummInfo>();
 
             // The progress total is the employee count; cancelling stops the loop and returns what
             // was gathered so far.
@@ -52,7 +52,7 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
                                                                          "poiskbzm(code, mes, v, 1);" +
                                                                          "return v;", "code", row.IntCode, "mes", monthAbs);
 
-                                resutList.Add(new PlanSummInfo
+                                resultList.Add(new PlanSummInfo
                                     {
                                         FLCode = flCode,
                                         Fio = ls.Kch(0).GetFIO(),
@@ -66,7 +66,7 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
                     }
                 }
 
-            return resutList;
+            return resultList;
         }
 
         /// <summary>

@@ -73,7 +73,7 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
                             FLCode = DefineFlCode(wsh, line),
                             DolgCode = DefineDolgCode(wsh, line),
                             DolgName = DefineDolgName(wsh, line),
-                            Fio = DefinFio(wsh, line)
+                            Fio = DefineFio(wsh, line)
                         };
                     }
 
@@ -129,7 +129,7 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
             return result;
         }
 
-        private string DefinFio(IWorksheet wsh, int row)
+        private string DefineFio(IWorksheet wsh, int row)
         {
             var result = wsh.Cell(row, "A").Value.ToString().Split(',')[0];
             return result;

@@ -45,7 +45,7 @@ namespace TelnoVik.KZ.User.Print.FotByIstCat
                                 {
                                     Tn = ls.Tn,
                                     Fio = ls.Kch(0).GetFIO(),
-                                    IsExtSvom = isExtSovm,
+                                    IsExtSovm = isExtSovm,
                                     DolgnName = dolgnName,
                                     DolgnCat = dolgnCat,
                                     SummInfo = new SummInfo

@@ -33,7 +33,7 @@ namespace TelnoVik.KZ.User.Print.FotByIstCat
                     var column = 0;
                     wsh.Cell(rowNum, ++column).Value = p.Tn;
                     wsh.Cell(rowNum, ++column).Value = p.Fio;
-                    wsh.Cell(rowNum, ++column).Value = p.IsExtSvom ? "Да" : "Нет";
+                    wsh.Cell(rowNum, ++column).Value = p.IsExtSovm ? "Да" : "Нет";
                     wsh.Cell(rowNum, ++column).Value = p.DolgnName;
                     wsh.Cell(rowNum, ++column).Value = p.DolgnCat;
                     wsh.Cell(rowNum, ++column).Value = p.SummInfo.IstCode;

@@ -21,7 +21,7 @@ namespace TelnoVik.KZ.User.Print.FotByIstCat
         /// <summary>
         /// Признак, что внешний совместитель
         /// </summary>
-        public bool IsExtSvom { get; set; }
+        public bool IsExtSovm { get; set; }
         /// <summary>
         /// Должность
         /// </summary>
