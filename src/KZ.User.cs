@@ -422,9 +422,9 @@ namespace TelnoVik.KZ.User
                 var data = DbfHelper.GetDbfData(dataDir, fileName);
                 var planSummData = LsDataHelper.GetPlanSumm(data, KzApp.GetService<IScriptService>());
                 var res = new ArrayList(planSummData.Count);
-                foreach (var planSummData1 in planSummData.OrderBy(p => p.FLCode))
+                foreach (var planSumm in planSummData.OrderBy(p => p.FLCode))
                 {
-                    res.Add(planSummData1);
+                    res.Add(planSumm);
                 }
                 return res;
             }
@@ -570,22 +570,22 @@ namespace TelnoVik.KZ.User
             // The list is comma-separated accrual codes, for example "101,102"; spaces and empty
             // items depend on how ToInt handles them.
             var compareNuList = nuListForCompare.Split(',').Select(nuCode => nuCode.ToInt()).ToList();
-            var parsedAvansData = TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.GetPlanSumm(fileName, KzApp).Where(p => compareNuList.Contains(p.NuCode)).ToList();
+            var parsedPlanData = TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.GetPlanSumm(fileName, KzApp).Where(p => compareNuList.Contains(p.NuCode)).ToList();
             // Grouping and the Bz calculation run on the parsed data before the application data
             // is loaded, and the application data is only grouped, so both sides share the same
             // grouping before comparison.
-            TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.GroupData(ref parsedAvansData);
-            TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.CalcBz(parsedAvansData);
+            TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.GroupData(ref parsedPlanData);
+            TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.CalcBz(parsedPlanData);
 
-            Dictionary<int, string> refNuDict;
-            Dictionary<int, int> refObjDict;
-            Dictionary<int, double> refBzDict;
-            TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.FillRefs(KzApp, out refNuDict, out refObjDict, out refBzDict);
+            Dictionary<int, string> dolgnNameDic;
+            Dictionary<int, int> tnDic;
+            Dictionary<int, double> stavkaDic;
+            TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.FillRefs(KzApp, out dolgnNameDic, out tnDic, out stavkaDic);
 
             var kzPlanSumms = TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.GetKzPlanSumm(KzApp).Where(p => compareNuList.Contains(p.NuCode)).ToList();
             TelnoVik.KZ.User.CompareSumms.PlanNuCompare.DataHelper.GroupData(ref kzPlanSumms);
 
-            TelnoVik.KZ.User.CompareSumms.PlanNuCompare.PrintHelper.PrintDifference(parsedAvansData, kzPlanSumms, KzApp.GetService<IOptions>(), refNuDict, refObjDict, refBzDict);
+            TelnoVik.KZ.User.CompareSumms.PlanNuCompare.PrintHelper.PrintDifference(parsedPlanData, kzPlanSumms, KzApp.GetService<IOptions>(), dolgnNameDic, tnDic, stavkaDic);
         }
         public void AllSummCompare(string fileName, string nuListForCompare, string excludeDolgnCode, int printByPodr)
         {
@@ -618,11 +618,11 @@ namespace TelnoVik.KZ.User
             List<TelnoVik.KZ.User.CompareSumms.AllSummCompare.SummInfo> kzAccounting = TelnoVik.KZ.User.CompareSumms.AllSummCompare.DataHelper.GetData(true, KzApp).Where(p => compareNuList.Contains(p.NuCodeForCompare)).Where(p => p.MNach == p.MPrin).ToList();
             TelnoVik.KZ.User.CompareSumms.AllSummCompare.DataHelper.GroupData(ref kzAccounting);
 
-            Dictionary<int, string> refNuDict;
-            Dictionary<int, int> refObjDict;
-            TelnoVik.KZ.User.CompareSumms.AllSummCompare.DataHelper.FillRefs(KzApp, out refNuDict, out refObjDict);
+            Dictionary<int, string> dolgnNameDic;
+            Dictionary<int, int> tnDic;
+            TelnoVik.KZ.User.CompareSumms.AllSummCompare.DataHelper.FillRefs(KzApp, out dolgnNameDic, out tnDic);
 
-            TelnoVik.KZ.User.CompareSumms.AllSummCompare.PrintHelper.PrintDifferenceWithSrc(parsedData.ToList(), kzAccounting.ToList(), KzApp.GetService<IOptions>(), KzApp.GetService<IReferences>(), refNuDict, printByPodr != 0, true);
+            TelnoVik.KZ.User.CompareSumms.AllSummCompare.PrintHelper.PrintDifferenceWithSrc(parsedData.ToList(), kzAccounting.ToList(), KzApp.GetService<IOptions>(), KzApp.GetService<IReferences>(), dolgnNameDic, printByPodr != 0, true);
         }
 
         public void PrintFotByIstCat()

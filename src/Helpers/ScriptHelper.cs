@@ -33,15 +33,15 @@ namespace TelnoVik.KZ.User.Helpers
 
         public T Evaluate<T>(object code, params object[] args)
         {
-            var row = XMachine.Evaluate(CreateBlock((string)code), args);
+            var result = XMachine.Evaluate(CreateBlock((string)code), args);
 
-            return (T)row;
+            return (T)result;
         }
         public T Call<T>(string code, params object[] args)
         {
-            var row = XMachine.Call(code, args);
+            var result = XMachine.Call(code, args);
 
-            return (T)row;
+            return (T)result;
         }
 
     }

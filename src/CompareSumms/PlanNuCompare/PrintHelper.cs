@@ -34,12 +34,12 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
         private static void Print_Impl(List<PlanSummInfo> data_1C, List<PlanSummInfo> data_Kz, Dictionary<int, string> dolgnNameDic, Dictionary<int, int> tnDic, Dictionary<int, double> stavkaDic, IWorksheet wsh)
         {
             // Every key found on either side gets one report row; keys are sorted as strings.
-            var result = data_1C
+            var keys = data_1C
                 .Select(p => p.Key())
                 .Union(data_Kz.Select(p => p.Key()))
                 .ToArray();
 
-            Array.Sort(result);
+            Array.Sort(keys);
 
             var i = 1;
             wsh.Cell(i, "A").Value = "Ключ";
@@ -53,9 +53,9 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
             wsh.Cell(i, "I").Value = "Оклад с учетом ставки";
             wsh.Cell(i, "J").Value = "В пределах допустимой погрешности";
 
-            using (var progress = new Progress((uint)result.Length, "Печать различий в Excel"))
+            using (var progress = new Progress((uint)keys.Length, "Печать различий в Excel"))
             {
-                foreach (var key in result)
+                foreach (var key in keys)
                 {
                     if (progress.Increment())
                         break;
