@@ -536,9 +536,9 @@ namespace TelnoVik.KZ.User
                 // "10_5" sorts before "9_5".
                 var excludePeriodData = LsDataHelper.GetExcludePeriods(data).OrderBy(p => string.Format("{0}_{1}", p.FLCode, p.DolgCode)).ToList();
                 var res = new ArrayList(excludePeriodData.Count);
-                foreach (var lsInfo in excludePeriodData)
+                foreach (var excludePeriod in excludePeriodData)
                 {
-                    res.Add(lsInfo);
+                    res.Add(excludePeriod);
                 }
                 return res;
             }
