@@ -33,15 +33,11 @@ namespace TelnoVik.KZ.User.Helpers
 
         public T Evaluate<T>(object code, params object[] args)
         {
-            var result = XMachine.Evaluate(CreateBlock((string)code), args);
-
-            return (T)result;
+            return (T)XMachine.Evaluate(CreateBlock((string)code), args);
         }
         public T Call<T>(string code, params object[] args)
         {
-            var result = XMachine.Call(code, args);
-
-            return (T)result;
+            return (T)XMachine.Call(code, args);
         }
 
     }

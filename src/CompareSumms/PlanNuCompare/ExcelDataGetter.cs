@@ -58,8 +58,8 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
             // before maxLines.
             var line = 14;
             var maxLines = wsh.UsedRange().RowsCount;
-            var itemTemplate = (PlanSummInfo)null;
-            var scriptHelper = new Helpers.ScriptHelper(_kzApp.GetService<IScriptService>());
+            PlanSummInfo itemTemplate = null;
+            var scriptHelper = new ScriptHelper(_kzApp.GetService<IScriptService>());
             using (var progress = new Progress((uint)maxLines, "Обрабатываем данные Excel..."))
             {
                 while (line < maxLines)
@@ -125,26 +125,22 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
 
         private string DefineDolgName(IWorksheet wsh, int row)
         {
-            var result = wsh.Cell(row, 16).Value?.ToString();
-            return result;
+            return wsh.Cell(row, 16).Value?.ToString();
         }
 
         private string DefineFio(IWorksheet wsh, int row)
         {
-            var result = wsh.Cell(row, "A").Value.ToString().Split(',')[0];
-            return result;
+            return wsh.Cell(row, "A").Value.ToString().Split(',')[0];
         }
 
         private int DefineDolgCode(IWorksheet wsh, int row)
         {
-            var result = wsh.Cell(row, "A").Value.ToString().Split(',')[2];
-            return result.MyToInt();
+            return wsh.Cell(row, "A").Value.ToString().Split(',')[2].MyToInt();
         }
 
         private int DefineFlCode(IWorksheet wsh, int row)
         {
-            var result = wsh.Cell(row, "A").Value.ToString().Split(',')[1];
-            return result.MyToInt();
+            return wsh.Cell(row, "A").Value.ToString().Split(',')[1].MyToInt();
         }
 
         /// <summary>

@@ -85,7 +85,7 @@ namespace TelnoVik.KZ.User.CompareSumms.PlanNuCompare
                     // merged compare code.
                     var nuCode = row_1C?.NuCode ?? row_Kz.NuForCompare();
 
-                    wsh.Cell(i, "E").Value = row_1C?.NuCode ?? row_Kz.NuForCompare();
+                    wsh.Cell(i, "E").Value = nuCode;
                     wsh.Cell(i, "F").Value = row_1C?.Bz ?? 0;
                     wsh.Cell(i, "G").Value = row_Kz?.Summ ?? 0;
                     wsh.Cell(i, "H").Value = (row_1C?.Bz ?? 0) - (row_Kz?.Summ ?? 0);
