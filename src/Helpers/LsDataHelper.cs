@@ -442,8 +442,8 @@ namespace TelnoVik.KZ.User.Helpers
         {
             // Two independent caches are kept, one per person (FLCode) and one per position
             // (DolgCode). Each is filled the first time its key appears.
-            var lsObjects = new Dictionary<int, int>();
-            var dolgnObjects = new Dictionary<int, int>();
+            var lsSources = new Dictionary<int, int>();
+            var dolgnSources = new Dictionary<int, int>();
 
             using (var progress = new Progress((uint)res.Count, "Вычисляем итоговый источник..", ProgressFlags.None, null))
             {
@@ -451,22 +451,22 @@ namespace TelnoVik.KZ.User.Helpers
                 {
                     if (progress.Increment())
                         break;
-                    if (lsObjects.ContainsKey(summInfo.FLCode) == false)
+                    if (lsSources.ContainsKey(summInfo.FLCode) == false)
                     {
                         var lsData = res.Where(p => p.FLCode == summInfo.FLCode).ToList();
-                        CalcMainSrc_Impl(lsData, script, lsObjects);
+                        CalcMainSrc_Impl(lsData, script, lsSources);
                     }
-                    int lsObj;
-                    lsObjects.TryGetValue(summInfo.FLCode, out lsObj);
-                    summInfo.LsMainSrc = lsObj;
-                    if (dolgnObjects.ContainsKey(summInfo.DolgCode) == false)
+                    int lsSrc;
+                    lsSources.TryGetValue(summInfo.FLCode, out lsSrc);
+                    summInfo.LsMainSrc = lsSrc;
+                    if (dolgnSources.ContainsKey(summInfo.DolgCode) == false)
                     {
                         var dolgnData = res.Where(p => p.DolgCode == summInfo.DolgCode).ToList();
-                        CalcDolgnMainSrc_Impl(dolgnData, script, dolgnObjects);
+                        CalcDolgnMainSrc_Impl(dolgnData, script, dolgnSources);
                     }
-                    int dolgnObj;
-                    dolgnObjects.TryGetValue(summInfo.DolgCode, out dolgnObj);
-                    summInfo.DolgnMainSrcCode = dolgnObj;
+                    int dolgnSrc;
+                    dolgnSources.TryGetValue(summInfo.DolgCode, out dolgnSrc);
+                    summInfo.DolgnMainSrcCode = dolgnSrc;
                 }
             }
         }
@@ -478,7 +478,7 @@ namespace TelnoVik.KZ.User.Helpers
         /// earlier group wins. Because summMax starts at -1, a group summing to 0 can win. If every
         /// group sums below -1, the result stays -1. The same rule applies to the sources below.
         /// </summary>
-        private static void CalcDolgnMainObj_Impl(List<SummInfo> data, ScriptHelper script, Dictionary<int, int> flMainObj)
+        private static void CalcDolgnMainObj_Impl(List<SummInfo> data, ScriptHelper script, Dictionary<int, int> dolgnMainObj)
         {
             var dolgnCode = data.First().DolgCode;
             int objMax = -1;
@@ -497,14 +497,14 @@ namespace TelnoVik.KZ.User.Helpers
                     summMax = summ;
                 }
             }
-            flMainObj.Add(dolgnCode, objMax);
+            dolgnMainObj.Add(dolgnCode, objMax);
         }
 
         /// <summary>
         /// Same selection as for cost objects, but groups by funding source (IstCode) within one
         /// position.
         /// </summary>
-        private static void CalcDolgnMainSrc_Impl(List<SummInfo> data, ScriptHelper script, Dictionary<int, int> flDolgnMainSrc)
+        private static void CalcDolgnMainSrc_Impl(List<SummInfo> data, ScriptHelper script, Dictionary<int, int> dolgnMainSrc)
         {
             var dolgnCode = data.First().DolgCode;
             int srcMax = -1;
@@ -526,7 +526,7 @@ namespace TelnoVik.KZ.User.Helpers
                     summMax = summ;
                 }
             }
-            flDolgnMainSrc.Add(dolgnCode, srcMax);
+            dolgnMainSrc.Add(dolgnCode, srcMax);
         }
 
         /// <summary>
